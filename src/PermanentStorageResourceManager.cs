@@ -112,7 +112,7 @@ namespace DORSANO.Framework.Resources.Implementation
                             ExceptionType = ex.GetType(),
                             OccurrenceMoment = this.dateTimeProvider == null ? DateTime.UtcNow : this.dateTimeProvider.Now(),
                             ResourceType = typeof(TEntity),
-                            ErrorMessage = string.Format(Properties.Resources.ErrorExceptionOccurredInUpdate, ex.Message)
+                            ErrorMessage = string.Format(Resources.ErrorExceptionOccurredInUpdate, ex.Message)
                         }
                     };
             }

@@ -116,9 +116,10 @@ namespace DORSANO.Framework.Resources.Implementation
         /// <returns>A first query element.</returns>
         protected virtual IQueryable<TDataContextEntity> CreateLoadFirstContextQuery(TEntitySearchCriteria searchCriteria)
         {
-            // Checked even though the default implementation does not read the criteria, so
-            // overrides can rely on it being non-null.
-            Contract.Requires<ArgumentNullException>(searchCriteria != null);
+            // Checked even though the default implementation does not read the criteria; overrides
+            // that do not call this base must check it themselves.
+            if (searchCriteria == null)
+                throw new ArgumentNullException(nameof(searchCriteria));
 
             var contextQuery = this.CreateSearchContextQuery();
 

@@ -137,9 +137,10 @@ namespace DORSANO.Framework.Resources.Implementation
             [NotNull] IEnumerable<TDataContextEntity> entitiesToDelete,
 			[NotNull] TEntitySearchCriteria criteria)
         {
-			// Overrides inherit this precondition; the default returns no errors, so only the main
-			// entities are deleted.
-			Contract.Requires<ArgumentException>(criteria != null);
+			// Overrides that do not call this base do not check the criteria; the default returns
+			// no errors, so only the main entities are deleted.
+			if (criteria == null)
+				throw new ArgumentException("The criteria cannot be null.", nameof(criteria));
 
             return Task.FromResult<IEnumerable<ResourceOperationError>>(new ResourceOperationError[0]);
         }
