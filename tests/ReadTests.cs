@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Transactions;
 using Xunit;
 
 namespace Tests
@@ -59,18 +60,22 @@ namespace Tests
                     break;
             }
 
-            var operation = storage.Host();
-            Item[] found = await search(new Criteria { Name = "b" });
-            Assert.Equal(new[] { 2, 3 }, found.Select(x => x.Id));
-            Assert.All(found, x => Assert.Equal("b", x.Name));
-            Assert.True(operation.TransactionCompleted);
+            using (new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
+            {
+                var operation = storage.Host();
+                Item[] found = await search(new Criteria { Name = "b" });
+                Assert.Equal(new[] { 2, 3 }, found.Select(x => x.Id));
+                Assert.All(found, x => Assert.Equal("b", x.Name));
+                Assert.True(operation.TransactionCompleted);
 
-            operation = storage.Host();
-            Assert.Equal(2, await count(new Criteria { Name = "b" }));
-            Assert.True(operation.TransactionCompleted);
+                operation = storage.Host();
+                Assert.Equal(2, await count(new Criteria { Name = "b" }));
+                Assert.True(operation.TransactionCompleted);
 
-            Assert.Equal(-1, await count(null));
-            Assert.IsType<NullReferenceException>(Assert.Single(storage.Log.Exceptions));
+                Assert.Equal(-1, await count(null));
+                Assert.IsType<NullReferenceException>(Assert.Single(storage.Log.Exceptions));
+                Assert.Equal(TransactionStatus.Active, Transaction.Current.TransactionInformation.Status);
+            }
         }
     }
 }

@@ -57,6 +57,7 @@ namespace Tests
             DateTime before = DateTime.UtcNow;
             error = (ExceptionResourceOperationError)(await new FullManager(storage, null).Update(null)).Single();
             Assert.InRange(error.OccurrenceMoment, before, DateTime.UtcNow);
+            Assert.Equal(DateTimeKind.Utc, error.OccurrenceMoment.Kind);
         }
 
         [Fact]
