@@ -66,7 +66,7 @@ namespace DORSANO.Framework.Resources.Implementation
                 // record of the fallback query.
                 if (criteria.LoopSearch)
                 {
-                    List<TDataContextEntity> entityQuery = new List<TDataContextEntity>();
+                    List<TDataContextEntity> entities = new List<TDataContextEntity>();
 
                     // Only the first match is fetched; without an ordering applied in the derived
                     // queries, which one comes first is up to the database.
@@ -82,11 +82,11 @@ namespace DORSANO.Framework.Resources.Implementation
 
                     if (entity != null)
                     {
-                        entityQuery.Add(entity);
+                        entities.Add(entity);
                     }
 
                     // The result holds zero or one contract, never more.
-                    return entityQuery.ConvertAll(x => this.ConvertToContract(x)).ToArray();
+                    return entities.ConvertAll(x => this.ConvertToContract(x)).ToArray();
                 }
                 else
                 {
@@ -121,9 +121,7 @@ namespace DORSANO.Framework.Resources.Implementation
             if (searchCriteria == null)
                 throw new ArgumentNullException(nameof(searchCriteria));
 
-            var contextQuery = this.CreateSearchContextQuery();
-
-            return contextQuery;
+            return this.CreateSearchContextQuery();
         }
     }
 }
