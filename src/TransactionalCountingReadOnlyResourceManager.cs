@@ -10,7 +10,7 @@ using TransactionScopeOption = System.Transactions.TransactionScopeOption;
 namespace DORSANO.Framework.Resources.Implementation
 {
 	/// <summary>
-	/// A transactional read-only resource manager that keeps it a final product count.
+	/// A transactional read-only resource manager that also counts resources.
 	/// </summary>
     /// <typeparam name="TEntity">The generic type of the entity which is managed by this resource manager.</typeparam>
     /// <typeparam name="TEntitySearchCriteria">The type of the entity's search criteria.</typeparam>
